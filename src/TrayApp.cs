@@ -258,7 +258,7 @@ namespace ValleVan
             {
                 string who = JsonHelper.Str(standby, "active_hostname");
                 text = "Yedek: salonu şu an " + (!string.IsNullOrEmpty(who) ? who : "diğer bilgisayar") + " yönetiyor";
-                key = "gray"; color = Color.FromArgb(48, 135, 206); return;
+                key = "blue"; color = Color.FromArgb(48, 135, 206); return;
             }
             // Example: workspace "Salon A", 3 cameras and live_count 2 give "Bağlı: Salon A · 3
             // kamera · 2 canlı". An empty name shows as "-".
