@@ -34,7 +34,7 @@ namespace ValleVan
         {
             Agent();
             Assert.Equal(0, Exe("/setpassword", "abcd"));
-            Assert.True(Until(delegate { return JsonHelper.Bool(AgentState("settings"), "has_admin_password", false); }));
+            Assert.True(Until(AgentHasPassword));
         }
 
         [Fact]
@@ -42,7 +42,7 @@ namespace ValleVan
         {
             Agent();
             Exe("/setpassword", "abcd");
-            Assert.True(Until(delegate { return JsonHelper.Bool(AgentState("settings"), "has_admin_password", false); }));
+            Assert.True(Until(AgentHasPassword));
 
             Exe("/password", "abce", "/request", "pause");
             Assert.StartsWith("password rejected", Output);

@@ -103,6 +103,11 @@ namespace ValleVan
             return s.ServiceRunning;
         }
 
+        protected bool AgentHasPassword()
+        {
+            return JsonHelper.Bool(AgentState("settings"), "has_admin_password", false);
+        }
+
         /// <summary>Reads the agent's state.json.</summary>
         protected object AgentState(string key)
         {

@@ -53,8 +53,10 @@ namespace ValleVan
             Assert.True(Until(delegate { code = JsonHelper.Str(AgentState("pairing"), "user_code"); return code != null && Find(f, code) != null; }));
             // The approve link of the page behind verification_uri_complete.
             using (WebClient w = new WebClient())
+            {
                 Assert.Contains("/approve?code=" + code, w.DownloadString(JsonHelper.Str(AgentState("pairing"), "verification_uri_complete")));
-            new WebClient().DownloadString("http://127.0.0.1:" + Port + "/approve?code=" + code);
+                w.DownloadString("http://127.0.0.1:" + Port + "/approve?code=" + code);
+            }
             Assert.True(Until(delegate { return Find(f, "Bağlandı: Salon A") != null; }));
             Assert.True(Until(delegate { return Balloon("Dortevo hesabına bağlandı: Salon A"); }));
             Assert.Equal("Bağlı: Salon A · 0 kamera · 0 canlı", Status);
@@ -124,7 +126,7 @@ namespace ValleVan
         {
             Agent();
             Requests.SetPassword("abcd");
-            Assert.True(Until(delegate { return JsonHelper.Bool(AgentState("settings"), "has_admin_password", false); }));
+            Assert.True(Until(AgentHasPassword));
             Tray();
             string wrong = null;
             Answer<PasswordPromptForm>(delegate (PasswordPromptForm p)

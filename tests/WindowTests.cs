@@ -109,7 +109,7 @@ namespace ValleVan
         {
             Agent();
             Requests.SetPassword("abcd");
-            Assert.True(Until(delegate { return JsonHelper.Bool(AgentState("settings"), "has_admin_password", false); }));
+            Assert.True(Until(AgentHasPassword));
             Answer<PasswordPromptForm>(delegate (PasswordPromptForm p) { p.Controls.OfType<TextBox>().Single().Text = "abcd"; Click(p, "Tamam"); });
             Tray();
             Menu("Ayarlar").PerformClick();

@@ -24,6 +24,7 @@ namespace AgentStub
         // What agent.json keeps across restarts: settings, admin_password, paired, paused, workspace_name, pairing, version.
         private static Dictionary<string, object> data;
         private static object update, lastRequest;
+        private static string kept;
 
         private static void Main(string[] args)
         {
@@ -86,7 +87,10 @@ namespace AgentStub
                     if (pairing != null && (string)pairing["state"] == "pending"
                         && DateTime.Parse((string)pairing["expires_at"], null, DateTimeStyles.RoundtripKind) < DateTime.UtcNow)
                         pairing["state"] = "expired";
-                    Save(saved, data);
+                    // agent.json is written only when what it keeps has changed.
+                    string now = Json.Serialize(data);
+                    if (now != kept) Save(saved, data);
+                    kept = now;
                     Save(Path.Combine(baseDir, "control", "state.json"), State());
                 }
                 Thread.Sleep(200);
