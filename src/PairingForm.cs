@@ -80,7 +80,12 @@ namespace ValleVan
         private void OnNewCode()
         {
             ignoredCode = JsonHelper.Str(JsonHelper.Get(store.State, "pairing"), "user_code");
-            try { Requests.Write("pair", null); } catch (Exception) { }
+            try { Requests.Write("pair", null); }
+            catch (Exception x)
+            {
+                MessageBox.Show("İstek yazılamadı: " + x.Message, "Dortevo Canlı",
+                    MessageBoxButtons.OK, MessageBoxIcon.Error); return;
+            }
             lblCode.Font = msgFont;
             lblCode.Text = "Kod alınıyor…";
             btnNew.Visible = false;

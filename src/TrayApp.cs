@@ -153,7 +153,7 @@ namespace ValleVan
                 // Fire and forget: the exit code is not observed and failures are swallowed.
                 ProcessStartInfo si = new ProcessStartInfo("schtasks.exe", "/Run /TN \"ValleVan Agent\"");
                 si.CreateNoWindow = true; si.UseShellExecute = false; si.WindowStyle = ProcessWindowStyle.Hidden;
-                Process.Start(si);
+                using (Process.Start(si)) { }
             }
             catch { }
         }
@@ -511,7 +511,7 @@ namespace ValleVan
                     args.Append(" \"").Append(restartArgs[i]).Append("\"");
                 Process.Start(Application.ExecutablePath, args.ToString());
             }
-            catch { }
+            catch { return; } // yenisi başlamadıysa bu tepsi çalışmaya devam eder.
             pollTimer.Stop();
             tray.Visible = false;
             tray.Dispose();
