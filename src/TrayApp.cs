@@ -294,7 +294,7 @@ namespace ValleVan
         private void OnPoll()
         {
             // Geçişleri saptamak için önceki değerler saklanır.
-            bool wasPaired = prevPaired, wasFirst = seenState;
+            bool wasPaired = prevPaired, wasSeen = seenState;
             // Previous values are captured before Poll overwrites the state they are compared
             // against.
             string wasVersion = prevVersion;
@@ -305,7 +305,7 @@ namespace ValleVan
             {
                 bool nowPaired = store.Paired;
                 string svcVer = JsonHelper.Str(JsonHelper.Get(store.State, "service"), "version");
-                if (wasFirst)
+                if (wasSeen)
                 {
                     if (!wasPaired && nowPaired)
                         Balloon("Dortevo hesabına bağlandı"
