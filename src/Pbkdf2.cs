@@ -28,7 +28,6 @@ namespace ValleVan
                 byte[] blocks = new byte[nBlocks * hLen];
                 for (int i = 1; i <= nBlocks; i++)
                 {
-                    byte[] lastHash;
                     byte[] seed = new byte[salt.Length + 4];
                     Buffer.BlockCopy(salt, 0, seed, 0, salt.Length);
                     // Block indices start at 1 and are appended big-endian.
@@ -36,7 +35,7 @@ namespace ValleVan
                     seed[salt.Length + 1] = (byte)(i >> 16);
                     seed[salt.Length + 2] = (byte)(i >> 8);
                     seed[salt.Length + 3] = (byte)i;
-                    lastHash = mac.ComputeHash(seed);
+                    byte[] lastHash = mac.ComputeHash(seed);
                     // A copy, because curHash accumulates the XOR while lastHash is replaced each
                     // round.
                     byte[] curHash = (byte[])lastHash.Clone();
