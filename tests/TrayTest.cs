@@ -23,6 +23,7 @@ namespace ValleVan
     {
         protected static readonly string Root = Path.GetFullPath(Path.Combine(
             Path.GetDirectoryName(typeof(TrayTest).Assembly.Location), "..", "..", "..", ".."));
+        protected static readonly Color Orange = Color.FromArgb(240, 140, 20);
         protected static readonly BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
         protected readonly string Dir = Path.Combine(Path.GetTempPath(), "vv-" + Guid.NewGuid().ToString("N"));
         protected int Port;

@@ -11,8 +11,6 @@ namespace ValleVan
     /// <summary>The tray's jobs, each through its menu and windows, with the agent stand-in where it takes part.</summary>
     public class TrayTests : TrayTest
     {
-        private static readonly Color Orange = Color.FromArgb(240, 140, 20);
-
         [Fact]
         public void Start_KeepsTrayRunningPastItsVersionCheck()
         {

@@ -30,7 +30,7 @@ namespace ValleVan
             State("'last_error':'kamera yok'");
             Shows("Bağlı değil", red);
             State("'last_error':'kamera yok','pairing':{'state':'pending'}");
-            Shows("Bağlı değil · onay bekleniyor", Color.FromArgb(240, 140, 20));
+            Shows("Bağlı değil · onay bekleniyor", Orange);
             State("'paired':true,'station':{'workspace_name':'Salon A'},'cameras':[{},{}],'live_count':1");
             Shows("Bağlı: Salon A · 2 kamera · 1 canlı", Color.FromArgb(46, 160, 67));
             State("'paired':true,'cameras':[{'state':'error'}]");
